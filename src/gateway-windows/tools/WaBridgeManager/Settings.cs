@@ -55,6 +55,9 @@ namespace WaBridge
                 lines.AppendLine("Mobile="  + mobile);
                 lines.AppendLine("Gateway=" + gateway);
                 lines.AppendLine("LicId="   + licId);
+                // Api is set by hand and read by Send; rewriting the file must not lose it.
+                string api = Read("Api", "");
+                if (api.Length > 0) lines.AppendLine("Api=" + api);
                 File.WriteAllText(Path_(), lines.ToString(), System.Text.Encoding.UTF8);
             }
             catch { }
