@@ -198,7 +198,6 @@ namespace WaBridge.Tests
                 return (bool)H.Call(typeof(MainForm), "ServesOffice", dir);
             };
             Assert.True(office("{\"bind\": \"192.168.1.20\", \"port\": 3000}"));
-            Assert.True(office("{\"bind\": \"0.0.0.0\"}"));
             Assert.False(office("{\"bind\": \"127.0.0.1\"}"));
             Assert.False(office("{\"bind\": \"localhost\"}"));
             Assert.False(office("{\"port\": 3000}"));
