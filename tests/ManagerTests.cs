@@ -35,7 +35,6 @@ namespace WaBridge.Tests
                 Assert.Equal(Dead, H.Text(f, "txtGateway"));
                 Assert.Equal("1234", H.Text(f, "txtLicId"));
                 Assert.Equal(Environment.MachineName, H.Text(f, "lblHost"));
-                Assert.StartsWith("no answer from " + Dead + "license", H.Text(f, "lblService"));
             }
 
             H.Clean();

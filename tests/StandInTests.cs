@@ -74,6 +74,7 @@ namespace WaBridge.Tests
             }
         }
 
+        // "Off until licensed" is asserted by the Detect test above.
         [Fact]
         public void ConnectionBannerFollowsTheServicesState()
         {
@@ -89,9 +90,6 @@ namespace WaBridge.Tests
                 service.Licensed = true;
                 service.QrPending = true;
                 Assert.Equal("SERVICE RUNNING  ·  SCAN THE QR CODE", banner());
-
-                service.Licensed = false;
-                Assert.Equal("SERVICE RUNNING  ·  WHATSAPP OFF UNTIL LICENSED", banner());
             }
         }
 
