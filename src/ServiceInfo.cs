@@ -1,5 +1,3 @@
-using System.ServiceProcess;
-
 namespace WaBridge
 {
     // ---------- the service's own status ----------
