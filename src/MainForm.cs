@@ -285,9 +285,9 @@ namespace WaBridge
                 "http://127.0.0.1:3000/");
 
             // No saved licence id: take the ClientId from winfas.ini.
-            string ini = Settings.Read("LicId", "");
-            if (ini.Length == 0) ini = WinfasClientId();
-            txtLicId.Text = ini;
+            string licId = Settings.Read("LicId", "");
+            if (licId.Length == 0) licId = WinfasClientId();
+            txtLicId.Text = licId;
 
             // A first value straightaway; Detect replaces it with the service's
             // own if that is different.
@@ -622,9 +622,9 @@ namespace WaBridge
             string hub = Json.Value(body, "hub");
             if (Json.Value(body, "licensed") == "true")
             {
-                string ex   = Json.Value(body, "expires");
+                string expires = Json.Value(body, "expires");
                 string note = hub == "delivered" ? "Restarted - licence collected" : "Restarted - licensed";
-                return note + (string.IsNullOrEmpty(ex) ? "." : ", expires " + ex + ".");
+                return note + (string.IsNullOrEmpty(expires) ? "." : ", expires " + expires + ".");
             }
             if (hub == "not-ready")
                 return "Restarted - not approved yet. Approvals are signed every 5 minutes; try again then.";

@@ -8,7 +8,7 @@ namespace WaBridge
     internal static class Settings
     {
         /// <summary>Where the remembered details live: next to wa-bridge-manager.exe.</summary>
-        public static string Path_()
+        public static string FilePath()
         {
             return Beside("wa-bridge-manager.ini");
         }
@@ -28,7 +28,7 @@ namespace WaBridge
         {
             try
             {
-                string p = Path_();
+                string p = FilePath();
                 if (!File.Exists(p)) p = LegacyPath();
                 if (!File.Exists(p)) return fallback;
                 foreach (string line in File.ReadAllLines(p))
@@ -58,7 +58,7 @@ namespace WaBridge
                 // Api is set by hand and read by Send; rewriting the file must not lose it.
                 string api = Read("Api", "");
                 if (api.Length > 0) lines.AppendLine("Api=" + api);
-                File.WriteAllText(Path_(), lines.ToString(), System.Text.Encoding.UTF8);
+                File.WriteAllText(FilePath(), lines.ToString(), System.Text.Encoding.UTF8);
             }
             catch { }
         }
